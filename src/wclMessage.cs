@@ -59,11 +59,12 @@ namespace wclCommunication
 
         private void ProcessQueue()
         {
+            // Ends once Close drops this thread, even where a handler has opened the receiver again.
             while (true) {
                 wclMessage Message;
                 lock (FLock) {
-                    while (FListening && FQueue.Count == 0) Monitor.Wait(FLock);
-                    if (!FListening) return;
+                    while (FThread == Thread.CurrentThread && FQueue.Count == 0) Monitor.Wait(FLock);
+                    if (FThread != Thread.CurrentThread) return;
                     Message = FQueue.Dequeue();
                 }
                 DoMessage(Message);
