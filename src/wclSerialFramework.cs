@@ -16,8 +16,8 @@ namespace wclSerial {
         private wclMessageReceiver FReceiver;
 
         protected abstract void MessageReceived(wclMessage Message);
-        protected virtual void DoStarted() { if (OnStarted != null) OnStarted(this, System.EventArgs.Empty); }
-        protected virtual void DoStopped() { if (OnStopped != null) OnStopped(this, System.EventArgs.Empty); }
+        protected virtual void DoStarted() { if (OnStarted != null) OnStarted(this, EventArgs.Empty); }
+        protected virtual void DoStopped() { if (OnStopped != null) OnStopped(this, EventArgs.Empty); }
 
         public event EventHandler OnStarted;
         public event EventHandler OnStopped;

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 using wclCommon;
 
 namespace wclSerial
@@ -68,7 +69,7 @@ namespace wclSerial
                         // The registry value is read as raw bytes and converted up to its first
                         // null character, so the string ends at the terminator stored with the
                         // value, not at sz.
-                        string FriendlyName = System.Runtime.InteropServices.Marshal.PtrToStringAuto(pName);
+                        string FriendlyName = Marshal.PtrToStringAuto(pName);
 
                         // The single hKey variable is reused for the "Device Parameters" subkey,
                         // so the close at the end of the method acts on whichever key the path
@@ -98,7 +99,7 @@ namespace wclSerial
                                         Res = WCL_E_DEVICE_READ_PORT_NAME_FAILED;
                                     }
                                     else {
-                                        string PortName = System.Runtime.InteropServices.Marshal.PtrToStringAuto(pPort);
+                                        string PortName = Marshal.PtrToStringAuto(pPort);
 
                                         // Both names are stored together and only after every
                                         // registry step has succeeded, so a caller never gets a
@@ -107,13 +108,13 @@ namespace wclSerial
                                         Device.DeviceName = PortName;
                                     }
 
-                                    System.Runtime.InteropServices.Marshal.FreeHGlobal(pPort);
+                                    Marshal.FreeHGlobal(pPort);
                                 }
                             }
                         }
                     }
 
-                    System.Runtime.InteropServices.Marshal.FreeHGlobal(pName);
+                    Marshal.FreeHGlobal(pName);
                 }
             }
 
@@ -161,7 +162,7 @@ namespace wclSerial
                     PNPResult = wclCfgMgr.CM_Get_DevNode_Property(DevNode,
                         ref wclCfgMgr.DEVPKEY_Device_FriendlyName, ref Typ, pBuf, ref Sz, 0);
                     if (PNPResult == wclCfgMgr.CR_SUCCESS) {
-                        Device.FriendlyName = System.Runtime.InteropServices.Marshal.PtrToStringUni(pBuf);
+                        Device.FriendlyName = Marshal.PtrToStringUni(pBuf);
                     }
                     else {
                         // A missing friendly name is not treated as an error; the instance string
@@ -209,24 +210,24 @@ namespace wclSerial
                                 PNPResult = wclCfgMgr.CM_Get_Device_Interface_Property(pList,
                                     ref wclCfgMgr.PKEY_DeviceInterface_Serial_PortName, ref Typ, pBuf, ref Sz, 0);
                                 if (PNPResult == wclCfgMgr.CR_SUCCESS && Sz > 0) {
-                                    Device.DeviceName = System.Runtime.InteropServices.Marshal.PtrToStringUni(pBuf);
+                                    Device.DeviceName = Marshal.PtrToStringUni(pBuf);
                                 }
                                 else {
                                     // When the port name property is missing or empty, the first
                                     // interface path is returned in its place, and the call still
                                     // reports success.
                                     Device.DeviceName =
-                                        System.Runtime.InteropServices.Marshal.PtrToStringUni(pList);     // to not break, use interface path if name not found
+                                        Marshal.PtrToStringUni(pList);     // to not break, use interface path if name not found
                                 }
 
                                 Res = 0;
                             }
 
-                            System.Runtime.InteropServices.Marshal.FreeHGlobal(pList);
+                            Marshal.FreeHGlobal(pList);
                         }
                     }
 
-                    System.Runtime.InteropServices.Marshal.FreeHGlobal(pBuf);
+                    Marshal.FreeHGlobal(pBuf);
                 }
             }
 
