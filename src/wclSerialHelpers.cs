@@ -183,9 +183,7 @@ namespace wclSerial
                         }
                     }
                     else {
-                        // We're using double to make sure that buffer allocated is enough if CfgMgr
-                        //  returned wrongly result, in this case buffer can be overfilled and CfgMgr will raise
-                        //  exception.
+                        // Sz counts UTF-16 characters, so the list takes Sz * 2 bytes.
                         IntPtr pList = wclHelpers.AllocHGlobal((int)Sz * 2);
                         if (pList == IntPtr.Zero) {
                             Res = ERROR_NOT_ENOUGH_MEMORY;
